@@ -2,7 +2,8 @@
    call it receives as one line, flushed: the function's name, then its arguments, names in double
    quotes, numbers as numbers, arrays as their values in brackets. The end of a triangle or NURBS
    object hands back a new id (1, 2, 3, ...) and prints it. bridgeOutput, its own call, sends the
-   lines to a file instead of standard output (a null path goes back to standard output). */
+   lines to a new file instead of standard output (a null path goes back to standard output) and
+   starts the ids at 1 again. */
 #include <stdio.h>
 
 static FILE *file;
@@ -36,6 +37,7 @@ void bridgeOutput(const char *path)
 {
     if (file) fclose(file);
     file = path ? fopen(path, "w") : NULL;
+    lastId = 0;
 }
 
 #define NAME(f) void f(const char *name) { fprintf(out(), #f " \"%s\"", name); done(); }
