@@ -244,7 +244,7 @@ public class ExportTests
         {
             "beginGroup \"Bolt\"", $"beginGroup \"Bolt({member.Id.ToString().ToUpper()})\"", "beginTriangleObject \"Bolt\"", "endGroup",
             "transform [1 0 0 0 0 1 0 0 0 0 1 0 5 0 0 1]", "endGroup",
-        }, Segment(lines, "beginGroup \"Bolt\"", "transform").Append(lines[lines.FindIndex(l => l.StartsWith("transform")) + 1]));
+        }, lines.Skip(2).Take(6));
     }
 
     [Fact]
