@@ -111,7 +111,7 @@ namespace Rhino.Geometry
         public int Order { get; }
         public KnotList Knots { get; } = new KnotList();
         public List<ControlPoint> Points { get; } = new List<ControlPoint>();
-        public Interval Domain => new Interval(Knots[Order - 2], Knots[Knots.Count - Order + 1]);
+        public Interval Domain => Knots.Domain(Order);
     }
 
     /// <summary>Knots as Rhino keeps them: order + point count - 2 in each direction.</summary>
@@ -129,20 +129,17 @@ namespace Rhino.Geometry
         public KnotList KnotsU { get; } = new KnotList();
         public KnotList KnotsV { get; } = new KnotList();
         public NurbsSurfacePointList Points { get; }
-        public bool IsRational { get; private set; }
 
+        /// <summary>Every control point already holds its weight, so there is nothing to change.</summary>
         public bool MakeRational()
         {
-            IsRational = true;
             return true;
         }
 
         /// <summary>direction 0 is U, 1 is V.</summary>
         public Interval Domain(int direction)
         {
-            KnotList knots = direction == 0 ? KnotsU : KnotsV;
-            int order = direction == 0 ? OrderU : OrderV;
-            return new Interval(knots[order - 2], knots[knots.Count - order + 1]);
+            return direction == 0 ? KnotsU.Domain(OrderU) : KnotsV.Domain(OrderV);
         }
     }
 
@@ -206,6 +203,12 @@ namespace Rhino.Geometry.Collections
         public double SuperfluousKnot(bool start)
         {
             return start ? this[0] : this[Count - 1];
+        }
+
+        /// <summary>The parameters between the knots that a curve of that order leaves in play.</summary>
+        internal Interval Domain(int order)
+        {
+            return new Interval(this[order - 2], this[Count - order + 1]);
         }
     }
 
