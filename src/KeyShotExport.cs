@@ -755,6 +755,11 @@ namespace KeyShot
         {
             if (layer.IsDeleted || !layer.IsVisible)
             {
+                // A hidden layer is recorded as hidden, so showing it again resends it.
+                if (KeyShotPlugin.Instance.LayerDatas.ContainsKey(layer.Id))
+                {
+                    KeyShotPlugin.Instance.LayerDatas[layer.Id].visibility = layer.IsVisible;
+                }
                 return;
             }
 

@@ -334,13 +334,17 @@ public class ExportTests
     }
 
     [Fact]
-    public void RenamedLayerResendsEverythingBelowIt()
+    public void RenamedOrReshownLayerResendsEverythingBelowIt()
     {
         var doc = Doc(out var root);
         Add(doc, AddLayer(doc, "C", root), new MeshObject(Quad()), "X");
         Send(doc);
         Assert.DoesNotContain("beginTriangleObject \"X\"", Send(doc, false));
         root.Name = "R";
+        Assert.Contains("beginTriangleObject \"X\"", Send(doc, false));
+        root.IsVisible = false;
+        Assert.DoesNotContain("beginTriangleObject \"X\"", Send(doc, false));
+        root.IsVisible = true;
         Assert.Contains("beginTriangleObject \"X\"", Send(doc, false));
     }
 }
