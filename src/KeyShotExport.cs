@@ -145,7 +145,7 @@ namespace KeyShot
 
                 // Physically based colour channels are already fractions, so they are sent without
                 // the /255 scaling used in the else branch.
-                UnsafeNativeMethods.setDiffuse((float)thePBRMaterial.BaseColor.R, (float)thePBRMaterial.BaseColor.G, (float)thePBRMaterial.BaseColor.B);
+                UnsafeNativeMethods.setDiffuse(thePBRMaterial.BaseColor.R, thePBRMaterial.BaseColor.G, thePBRMaterial.BaseColor.B);
 
                 UnsafeNativeMethods.setSpecular((float)thePBRMaterial.Specular);
                 UnsafeNativeMethods.setRoughness((float)thePBRMaterial.Roughness);
@@ -178,7 +178,7 @@ namespace KeyShot
                     {
                         // An emissive material sends its emission colour as the diffuse colour,
                         // replacing the base colour sent above.
-                        UnsafeNativeMethods.setDiffuse((float)thePBRMaterial.Emission.R, (float)thePBRMaterial.Emission.G, (float)thePBRMaterial.Emission.B);
+                        UnsafeNativeMethods.setDiffuse(thePBRMaterial.Emission.R, thePBRMaterial.Emission.G, thePBRMaterial.Emission.B);
                         UnsafeNativeMethods.setMaterialType(3);
                     }
                     else if (renderMatType == "Paint")
