@@ -210,7 +210,6 @@ namespace KeyShot
                 // Resolves the texture name to a file path through the document bitmap table. The
                 // path stays null when nothing is found.
                 Rhino.RhinoDoc.ActiveDoc.Bitmaps.Find(diffuseTexture.FileName, true, out diffuseTextureFile);
-                var uvwXform = diffuseTexture.UvwTransform;
                 if (diffuseTextureFile != null && diffuseTextureFile.Length > 0)
                 {
                     UnsafeNativeMethods.setDiffuseTexture(Encoding.UTF8.GetBytes(diffuseTextureFile));
