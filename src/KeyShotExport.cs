@@ -101,7 +101,7 @@ namespace KeyShot
                 resultMaterial.DiffuseColor = obj.Attributes.ObjectColor;
                 resultMaterial.SpecularColor = Color.White;
                 resultMaterial.Reflectivity = 1;
-                resultMaterial.Shine = 255;
+                resultMaterial.Shine = Material.MaxShine;
                 // The name carries the colour, e.g. "Color:255:0:0" for red, so objects of the
                 // same colour share a name.
                 resultMaterial.Name = System.String.Format("Color:{0}:{1}:{2}", resultMaterial.DiffuseColor.R, resultMaterial.DiffuseColor.G, resultMaterial.DiffuseColor.B);
@@ -115,7 +115,7 @@ namespace KeyShot
                 resultMaterial.DiffuseColor = layer.Color;
                 resultMaterial.SpecularColor = Color.White;
                 resultMaterial.Reflectivity = 1;
-                resultMaterial.Shine = 255;
+                resultMaterial.Shine = Material.MaxShine;
                 var layerName = layer.Name;
                 // The name is layer plus colour, e.g. "Walls:128:128:128" for a grey layer named
                 // Walls.

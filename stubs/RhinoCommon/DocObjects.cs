@@ -168,6 +168,7 @@ namespace Rhino.DocObjects
         public Color SpecularColor { get; set; }
         public double Reflectivity { get; set; }
         public double Shine { get; set; }
+        public static double MaxShine => 255.0;
         public PhysicallyBasedMaterial PhysicallyBased { get; set; }
         public bool IsPhysicallyBased => PhysicallyBased != null;
         public RenderMaterial RenderMaterial { get; set; }
